@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GamepadLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
