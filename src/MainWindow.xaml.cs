@@ -509,17 +509,16 @@ namespace GamepadLauncher
         }
         
         /// <summary>
-        /// Controls are looked up by name. FindName returns null for names not in the XAML, so each
-        /// update is guarded.
+        /// The settings check boxes are looked up by their XAML names, and each update is guarded.
         /// </summary>
         private void ApplyRestoredConfiguration()
         {
             try
             {
                 // Application des paramètres de démarrage
-                var cbStartWithWindows = this.FindName("chkStartWithWindows") as CheckBox;
-                var cbStartMinimized = this.FindName("chkStartMinimized") as CheckBox;
-                var cbEnableStartSound = this.FindName("chkEnableStartSound") as CheckBox;
+                var cbStartWithWindows = this.FindName("StartWithWindowsCheckBox") as CheckBox;
+                var cbStartMinimized = this.FindName("StartMinimizedCheckBox") as CheckBox;
+                var cbEnableStartSound = this.FindName("EnableStartSoundCheckBox") as CheckBox;
                 
                 if (cbStartWithWindows != null)
                     cbStartWithWindows.IsChecked = configService.Config.StartWithWindows;

@@ -179,8 +179,9 @@ namespace GamepadLauncher.Services
         }
 
         /// <summary>
-        /// Every path leaves Config non-null: missing, blank, unparsable or invalid JSON all fall
-        /// back to defaults, which are also written over config.json.
+        /// Every path leaves Config non-null: a missing or blank file falls back to defaults, which
+        /// are also written over config.json; unparsable or invalid JSON is restored from the
+        /// newest backup that parses, else from defaults.
         /// </summary>
         public void LoadConfig()
         {
@@ -210,12 +211,12 @@ namespace GamepadLauncher.Services
                     // Check for corrupted or null configuration
                     if (!IsValidConfig(Config))
                     {
-                        CreateDefaultConfiguration();
+                        RestoreFromBackup();
                     }
                 }
                 catch (JsonException)
                 {
-                    CreateDefaultConfiguration();
+                    RestoreFromBackup();
                 }
             }
             catch (Exception ex)
