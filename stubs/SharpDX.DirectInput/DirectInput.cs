@@ -9,13 +9,12 @@ namespace SharpDX.DirectInput
 {
     public enum DeviceClass
     {
-        GameControl = 4
+        GameControl
     }
 
-    [Flags]
     public enum DeviceEnumerationFlags
     {
-        AttachedOnly = 1
+        AttachedOnly
     }
 
     public class DeviceInstance
