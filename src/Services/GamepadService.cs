@@ -164,10 +164,14 @@ namespace GamepadLauncher.Services
                     // If the gamepad is disconnected, free resources and notify
                     if (joystick != null)
                     {
-                        // These calls are unguarded; if Unacquire throws, the exception escapes
-                        // StartPolling.
-                        joystick.Unacquire();
-                        joystick.Dispose();
+                        // Guarded like the other releases, so a lost device that also fails to
+                        // unacquire does not end the polling loop.
+                        try
+                        {
+                            joystick.Unacquire();
+                            joystick.Dispose();
+                        }
+                        catch { /* Ignore errors during cleanup */ }
                         joystick = null;
                     }
                     
