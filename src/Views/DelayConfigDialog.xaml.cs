@@ -27,9 +27,9 @@ namespace GamepadLauncher.Views
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            // Also fails for an empty box or a digit string beyond int range, which keeps the
-            // dialog open with an error.
-            if (int.TryParse(DelayTextBox.Text, out int delay))
+            // Also fails for an empty box, a digit string beyond int range or a pasted negative
+            // number, which keeps the dialog open with an error.
+            if (int.TryParse(DelayTextBox.Text, out int delay) && delay >= 0)
             {
                 DelaySeconds = delay;
                 DialogResult = true;
