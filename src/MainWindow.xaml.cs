@@ -336,7 +336,7 @@ namespace GamepadLauncher
         {
             try
             {
-                var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
+                using var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
                 var iconPath = System.IO.Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "KeyStartAppManager",
