@@ -147,7 +147,7 @@ namespace GamepadLauncher.Services
                         {
                             // Lock to prevent multiple triggers
                             isButtonLocked = true;
-                            // Recorded but not read in the shown code.
+                            // Recorded but never read.
                             lastPressTime = DateTime.Now;
                             
                             // Notify that the button was pressed
