@@ -31,9 +31,9 @@ namespace GamepadLauncher.Services
         public ConfigService()
         {
             // Build relative to the ApplicationData subfolder
-            var localApp = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            configPath = Path.Combine(localApp, "GamepadLauncher", "config.json");
-            configBackupDirectory = Path.Combine(localApp, "GamepadLauncher", "Backups");
+            var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            configPath = Path.Combine(appData, "GamepadLauncher", "config.json");
+            configBackupDirectory = Path.Combine(appData, "GamepadLauncher", "Backups");
             
             // Create backup folder if it doesn't exist
             Directory.CreateDirectory(configBackupDirectory);
