@@ -36,14 +36,14 @@ namespace GamepadLauncher.Services
         {
             try
             {
-                var appPath = Path.Combine(
+                var filePath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "GamepadLauncher",
                     "launchable_apps.json");
 
-                if (File.Exists(appPath))
+                if (File.Exists(filePath))
                 {
-                    var json = File.ReadAllText(appPath);
+                    var json = File.ReadAllText(filePath);
                     // A file holding "null" yields an empty list instead of null.
                     LaunchableApps = JsonConvert.DeserializeObject<List<LaunchableApp>>(json)
                         ?? new List<LaunchableApp>();
@@ -59,13 +59,13 @@ namespace GamepadLauncher.Services
         {
             try
             {
-                var appPath = Path.Combine(
+                var folderPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "GamepadLauncher"
                 );
-                Directory.CreateDirectory(appPath);
+                Directory.CreateDirectory(folderPath);
 
-                var filePath = Path.Combine(appPath, "launchable_apps.json");
+                var filePath = Path.Combine(folderPath, "launchable_apps.json");
                 var json = JsonConvert.SerializeObject(LaunchableApps, Formatting.Indented);
                 File.WriteAllText(filePath, json);
             }
